@@ -1,6 +1,5 @@
 using RoR2;
 using UnityEngine;
-using RoR2.Projectile;
 using System;
 using System.Linq;
 using System.Collections.Generic;

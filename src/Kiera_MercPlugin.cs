@@ -6,13 +6,10 @@ using BepInEx;
 using BepInEx.Logging;
 using BepInEx.Configuration;
 using RoR2;
-using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using RiskOfOptions;
-using RiskOfOptions.OptionConfigs;
 using RiskOfOptions.Options;
-using MonoMod.RuntimeDetour;
 using MonoMod.RuntimeDetour.HookGen;
 
 
