@@ -48,7 +48,7 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public void LogWarning(object data) => Console.WriteLine($"[Warning:{SourceName}] {data}");
-        public void LogError(object data) => Console.WriteLine($"[Error  :{SourceName}] {data}");
+        public void LogError(object data) => Console.WriteLine($"[Error:{SourceName}] {data}");
     }
 }
 

@@ -397,7 +397,7 @@ namespace UnityEngine
     public static class Debug
     {
         public static void LogWarning(object message, Object context = null) => Console.WriteLine($"[Warning:Unity Log] {message}");
-        public static void LogError(object message) => Console.WriteLine($"[Error  :Unity Log] {message}");
+        public static void LogError(object message) => Console.WriteLine($"[Error:Unity Log] {message}");
     }
 
     [AttributeUsage(AttributeTargets.Field)]

@@ -206,20 +206,20 @@ public class PluginTests
     [Fact]
     public void Mask_TheConfiguredKeyTogglesItAlsoAfterARebind()
     {
-        StartPlugin();
+        StartPlugin("[Kiera Merc]\nMask KeyBind = Alpha5\n");
         Game.Boot(mercBody);
         var mask = Wear().Find("MercArmature/ROOT/KieraExtraMesh/Kiera_Mask").gameObject;
         Assert.True(mask.activeSelf);
 
         EngineLoop.RunFrame(KeyCode.Alpha0);
-        Assert.False(mask.activeSelf);
-        EngineLoop.RunFrame(KeyCode.Alpha1);
+        Assert.True(mask.activeSelf);
+        EngineLoop.RunFrame(KeyCode.Alpha5);
         Assert.False(mask.activeSelf);
 
         ModSettingsManager.Options.Single(o => o.configEntry == Kiera_MercPlugin.Maskkeybind).Bind(KeyCode.Alpha1);
+        EngineLoop.RunFrame(KeyCode.Alpha5);
+        Assert.False(mask.activeSelf);
         EngineLoop.RunFrame(KeyCode.Alpha1);
-        Assert.True(mask.activeSelf);
-        EngineLoop.RunFrame(KeyCode.Alpha0);
         Assert.True(mask.activeSelf);
         Assert.Contains("Mask KeyBind = Alpha1", File.ReadAllText(CfgPath));
     }
