@@ -91,17 +91,13 @@ namespace UnityEngine
 
         object Parse(Type type, string value, Transform root)
         {
-            var element = type.IsArray ? type.GetElementType() : type.IsGenericType ? type.GetGenericArguments()[0] : null;
-            if (element != null)
+            if (type.IsGenericType)
             {
-                var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(element));
-                foreach (var item in value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) list.Add(Parse(element, item, root));
-                if (!type.IsArray) return list;
-                var array = Array.CreateInstance(element, list.Count);
-                list.CopyTo(array, 0);
-                return array;
+                var list = (IList)Activator.CreateInstance(type);
+                foreach (var item in value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) list.Add(Parse(type.GetGenericArguments()[0], item, root));
+                return list;
             }
-            if (!typeof(Object).IsAssignableFrom(type)) return type.IsEnum ? Enum.Parse(type, value) : Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+            if (!typeof(Object).IsAssignableFrom(type)) return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
             if (assets.TryGetValue(Key(value), out var asset)) return asset;
             var found = root.Find(value);
             return type == typeof(GameObject) ? found.gameObject : (object)found.gameObject.components.FirstOrDefault(type.IsInstanceOfType);
