@@ -38,7 +38,7 @@ namespace Kiera_Merc
              
         }
 
-        private void FixedUpdate()
+        private void Update()
         {
             if (Kiera_MercPlugin.Maskkeybind.Value.IsDown()) 
             {

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: the members that the plug-in, the game stand-in and the example
 // host call, keeping the engine's rules for objects, hierarchies, Instantiate and the
-// Awake/Start/FixedUpdate/OnDestroy calls. EngineLoop is not a Unity API: it runs one frame.
+// Awake/Start/FixedUpdate/Update/OnDestroy calls. EngineLoop is not a Unity API: it runs one frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -286,11 +286,14 @@ namespace UnityEngine
             foreach (var child in gameObject.transform.children.ToArray()) Wake(child.gameObject);
         }
 
+        public static void RunFrame(params KeyCode[] keys) => RunFrame(1, keys);
+
         /// <summary>
         /// Start for new behaviours (an IEnumerator Start runs as a coroutine up to its first yield),
-        /// then FixedUpdate, then the coroutines that waited from an earlier frame.
+        /// then FixedUpdate once per physics step (zero or more in a frame), then Update once, then the
+        /// coroutines that waited from an earlier frame.
         /// </summary>
-        public static void RunFrame(params KeyCode[] keys)
+        public static void RunFrame(int fixedSteps, params KeyCode[] keys)
         {
             pressed = keys;
             behaviours.RemoveAll(b => b.destroyed);
@@ -301,9 +304,16 @@ namespace UnityEngine
                 behaviour.started = true;
                 if (behaviour.Call("Start") is IEnumerator routine) Resume((behaviour, routine));
             }
+            for (var step = 0; step < fixedSteps; step++)
+            {
+                foreach (var behaviour in behaviours.ToArray())
+                {
+                    if (behaviour.running && behaviour.started) behaviour.Call("FixedUpdate");
+                }
+            }
             foreach (var behaviour in behaviours.ToArray())
             {
-                if (behaviour.running && behaviour.started) behaviour.Call("FixedUpdate");
+                if (behaviour.running && behaviour.started) behaviour.Call("Update");
             }
             foreach (var coroutine in waiting)
             {

@@ -215,6 +215,11 @@ public class PluginTests
         Assert.True(mask.activeSelf);
         EngineLoop.RunFrame(KeyCode.Alpha5);
         Assert.False(mask.activeSelf);
+        // A press flips the mask once, however many physics steps its frame holds.
+        EngineLoop.RunFrame(0, KeyCode.Alpha5);
+        Assert.True(mask.activeSelf);
+        EngineLoop.RunFrame(2, KeyCode.Alpha5);
+        Assert.False(mask.activeSelf);
 
         ModSettingsManager.Options.Single(o => o.configEntry == Kiera_MercPlugin.Maskkeybind).Bind(KeyCode.Alpha1);
         EngineLoop.RunFrame(KeyCode.Alpha5);
