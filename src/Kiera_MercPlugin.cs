@@ -196,7 +196,7 @@ namespace Kiera_Merc
                     
                     new SkinDefParams.GameObjectActivation
                     {
-                        gameObject = Helpers.ThrowIfNull(1, $"There is no renderer at path \"ROOT\"", Helpers.GetChildGameObject(mdl, "ROOT")).gameObject,
+                        gameObject = Helpers.ThrowIfNull(1, $"There is no renderer at path \"ROOT\"", Helpers.GetChildGameObject(mdl, "ROOT")),
                         shouldActivate = false,
                         spawnPrefabOnModelObject = true,
                         localPosition = new Vector3(0, 0, 0),
