@@ -138,7 +138,7 @@ namespace Kiera_Merc
             var name = gameObject.name;
             
             //length of "(Clone)". we just need to find the index position for this constant, and subtract the offset
-            var length = name.Length - "(Clone)".Length - 0;
+            var length = name.Length - "(Clone)".Length;
             
             gameObject.name = name.Substring(0, length);
         }
@@ -185,7 +185,7 @@ namespace Kiera_Merc
         public void Awake()
         {
             var root = GetComponentInParent<ModelSkinController>().transform;
-            var after = root.transform.Find(afterPath);
+            var after = root.Find(afterPath);
             
             foreach (var childPath in rendererPaths)
             {
@@ -256,7 +256,7 @@ namespace Kiera_Merc
         
         /// <summary>
         /// Paths are relative to the ModelSkinController transform, and missing paths are skipped.
-        /// Every DynamicBone on this object gets all the collared colliders found.
+        /// Every DynamicBone on this object gets all the colliders found.
         /// </summary>
         public void Awake()
         {
